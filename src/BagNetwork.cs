@@ -1,4 +1,5 @@
 using GameNetcodeStuff;
+using HarmonyLib;
 using Unity.Collections;
 using Unity.Netcode;
 
@@ -7,9 +8,12 @@ namespace BetterBeltBag;
 /// <summary>
 /// Network replication of belt bag actions.
 /// </summary>
+[HarmonyPatch]
 internal static class BagNetwork {
   private const string CHANNEL = "valrevel.BetterBeltBag";
 
+  [HarmonyPatch(typeof(StartOfRound), nameof(StartOfRound.Start))]
+  [HarmonyPostfix]
   internal static void Register() {
     EntitySpawning.Clear();
     NetworkManager.Singleton.CustomMessagingManager
