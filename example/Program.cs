@@ -32,7 +32,7 @@ internal static class Program {
     float weight = s_game.Player.carryWeight;
     s_game.Remove(s_game.Bag.objectsInBag.FindIndex(o => o is StoredEntity));
     T released = Game.Spawned<T>();
-    Console.WriteLine($"Let a {typeof(T).Name} out at {released.transform.position.z:0.##} in front"
+    Console.WriteLine($"Let a {typeof(T).Name} out at {released.transform.position}"
         + (released is EnemyAI enemy ? $", power removed: {enemy.removedPowerLevel}, outside: {enemy.isOutside}" : "")
         + $"; bag [{Contents()}], carry weight {weight:0.###} -> {s_game.Player.carryWeight:0.###}");
   }
