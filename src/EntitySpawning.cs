@@ -36,12 +36,12 @@ internal static class EntitySpawning {
         return null;
       }
       Quaternion rotation = Quaternion.Euler(0f, message.Yaw, 0f);
-      NetworkObject landmineObject = UnityEngine.Object.Instantiate(
+      NetworkObject hazardObject = UnityEngine.Object.Instantiate(
                    prefab,
                    message.Position,
                    rotation).GetComponentInChildren<NetworkObject>();
-      landmineObject.Spawn();
-      return landmineObject;
+      hazardObject.Spawn();
+      return hazardObject;
     }
 
     if (!s_enemyTypes.TryGetValue(type.Id, out EnemyType def) ||
