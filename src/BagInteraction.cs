@@ -52,7 +52,7 @@ internal static class BagInteraction {
     player.carryWeight = Mathf.Max(
                  1f,
                  player.carryWeight
-                 + ((float)pounds / POUNDS_PER_WEIGHT_UNIT));
+                 + (pounds / POUNDS_PER_WEIGHT_UNIT));
     StartOfRound.Instance.SendChangedWeightEvent();
   }
 

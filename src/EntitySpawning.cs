@@ -46,8 +46,7 @@ internal static class EntitySpawning {
 
     if (!s_enemyTypes.TryGetValue(type.Id, out EnemyType def) ||
         def == null) {
-      EnemyType[] types = Resources.FindObjectsOfTypeAll<EnemyType>();
-      foreach (EnemyType candidate in types) {
+      foreach (EnemyType candidate in Resources.FindObjectsOfTypeAll<EnemyType>()) {
         if (candidate.enemyPrefab != null &&
             candidate.enemyPrefab.GetComponent(type.ComponentType) != null) {
           def = candidate;
@@ -156,7 +155,7 @@ internal static class EntitySpawning {
 
       case FlowerSnakeEnemy snake:
         if (snake.clingingToPlayer != null) {
-          var position = Traverse.Create(snake).Field("clingPosition").GetValue<int>();
+          int position = Traverse.Create(snake).Field("clingPosition").GetValue<int>();
           snake.StopClingingOnLocalClient(position == 4);
         }
         break;
