@@ -89,7 +89,7 @@ internal static class BagInteraction {
         Physics.RaycastAll(
             new Ray(cameraTrans.position, cameraTrans.forward),
             4f,
-            -5,
+            Physics.DefaultRaycastLayers,
             QueryTriggerInteraction.Collide)
             .OrderBy(hit => hit.distance)) {
       Collider collider = hit.collider;
@@ -245,7 +245,7 @@ internal static class BagInteraction {
                     position,
                     out UnityEngine.AI.NavMeshHit hit,
                     0.35f,
-                    -1)) {
+                    UnityEngine.AI.NavMesh.AllAreas)) {
       position = hit.position;
     }
     Vector3 away = player.transform.position - position;

@@ -143,6 +143,8 @@ public record struct Ray(Vector3 origin, Vector3 direction);
 public record struct RaycastHit(Collider collider, float distance);
 
 public static class Physics {
+  public const int DefaultRaycastLayers = -5;
+
   // Every collider the ray passes within the distance, at the distance of its middle along the ray;
   // layers and the trigger query are not modelled.
   public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction query) {
